@@ -221,9 +221,7 @@ namespace NetEncryptor
 
         public static byte[] ReadPfxFile(string filename, string password)
         {
-            X509Certificate2 cert = new X509Certificate2();
-
-            cert.Import(filename,
+            X509Certificate2 cert = new X509Certificate2(filename,
                         password,
                         X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable);
 
