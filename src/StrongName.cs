@@ -239,9 +239,9 @@ namespace NetEncryptor
                     ret = br.ReadBytes(l);
                 }
             }
-            // The result is not kept. The call only makes a file with a wrong header throw a
+            // The result is disposed at once. The call only makes a file with a wrong header throw a
             // CryptographicException before its bytes are returned.
-            ConvertToRSA(ret);
+            ConvertToRSA(ret).Dispose();
             return ret;
         }
 
