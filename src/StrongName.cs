@@ -82,19 +82,19 @@ namespace NetEncryptor
 
             try
             {
-                Int32 snl;
+                Int32 pbSize;
                 // A null container makes the public key come from the blob itself.
-                if (!StrongNameGetPublicKey(null, strongName, strongName.Length, out pb, out snl))
+                if (!StrongNameGetPublicKey(null, strongName, strongName.Length, out pb, out pbSize))
                 {
-                    uint lee = StrongNameErrorInfo();
-                    throw new InvalidOperationException("StrongNameGetPublicKey failed Error code: " + lee);
+                    uint error = StrongNameErrorInfo();
+                    throw new InvalidOperationException("StrongNameGetPublicKey failed Error code: " + error);
                 }
 
                 int snSize; // Strongname token size 
-                if (!StrongNameTokenFromPublicKey(pb, snl, out sn, out snSize))
+                if (!StrongNameTokenFromPublicKey(pb, pbSize, out sn, out snSize))
                 {
-                    uint lee = StrongNameErrorInfo();
-                    throw new InvalidOperationException("StrongNameTokenFromPublicKey failed Error code: " + lee);
+                    uint error = StrongNameErrorInfo();
+                    throw new InvalidOperationException("StrongNameTokenFromPublicKey failed Error code: " + error);
                 }
                 // The token is copied out before the finally block frees the native buffer.
                 byte[] token = new byte[snSize];
